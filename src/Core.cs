@@ -11,6 +11,8 @@ using UnityEngine;
 using UnityEngine.Rendering;
 using UnityEngine.Rendering.Universal;
 
+[assembly: MelonInfo(typeof(TimeStop.Core), "TimeStop", "1.0.0", "unknown")]
+
 namespace TimeStop
 {
     public class Core : MelonMod
