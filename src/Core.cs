@@ -1088,6 +1088,10 @@ namespace TimeStop
             _projectiles[id] = p;
             rb.velocity = Vector3.zero;
             rb.angularVelocity = Vector3.zero;
+            // Held from the start: the next step must not read the zeroed body as its real motion.
+            p.slowed = true;
+            p.lastScaledVelocity = Vector3.zero;
+            p.lastScaledAngular = Vector3.zero;
         }
 
         /// <summary>

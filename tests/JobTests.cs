@@ -208,6 +208,24 @@ namespace TimeStop.Tests
         }
 
         [Fact]
+        public void AThingThrownDuringTheStopHangsStillAndGetsItsThrowBackOnResume()
+        {
+            var host = new Host();
+            Rigidbody prop = Host.Body(null, "Crate", Vector3.zero);
+            var handle = prop.gameObject.AddComponent<HVRGrabbable>();
+            host.Press(host.Right);
+            Hold(host, handle, true);
+            prop.velocity = new Vector3(3f, 2f, 0f);
+            Hold(host, handle, false);
+            Assert.Equal(Vector3.zero, prop.velocity);
+            prop.velocity += new Vector3(0f, -0.5f, 0f);
+            host.Frames(1);
+            Assert.Equal(Vector3.zero, prop.velocity);
+            host.Press(host.Right);
+            Assert.Equal(new Vector3(3f, 1.5f, 0f), prop.velocity);
+        }
+
+        [Fact]
         public void TheWaveGrowsAndFadesAndTheParticlesFlyOutShrinkAndDie()
         {
             var host = new Host();
