@@ -139,6 +139,8 @@ namespace TimeStop.Tests
             Assert.Empty(Effects("TimeStopFlow"));
             Assert.Empty(Effects("TimeStopWave"));
             Assert.EndsWith("unfrozen\n", host.Log);
+            host.Press(host.Right);
+            Assert.Single(Volumes());
         }
 
         [Fact]

@@ -84,6 +84,7 @@ namespace TimeStop.Tests
             host.Frames(1);
             Assert.Equal(Vector3.zero, named.velocity);
             Assert.Equal(Vector3.zero, scripted.velocity);
+            Assert.Equal(Vector3.zero, fast.velocity);
             Assert.Equal(Vector3.zero, floating.velocity);
             Assert.Equal(new Vector3(1f, 0f, 0f), slow.velocity);
 
