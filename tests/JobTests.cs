@@ -31,12 +31,12 @@ namespace TimeStop.Tests
             return r == 0 ? buffer.ToString() : "error " + r;
         }
 
-        internal static Renderer[] Effects(string name)
+        private static Renderer[] Effects(string name)
             => ((Renderer[])UnityEngine.Object.FindObjectsOfType<Renderer>()).Where(r => r.gameObject.name == name).ToArray();
 
         private static Volume[] Volumes() => UnityEngine.Object.FindObjectsOfType<Volume>();
 
-        internal static Rigidbody[] Bodies(GameObject root) => root.GetComponentsInChildren<Rigidbody>(true);
+        private static Rigidbody[] Bodies(GameObject root) => root.GetComponentsInChildren<Rigidbody>(true);
 
         /// <summary>The left hand takes or lets go of the grabbable, and the frames run on.</summary>
         internal static void Hold(Host host, HVRGrabbable grabbable, bool held)
