@@ -164,6 +164,7 @@ namespace TimeStop
                 if (u >= 1f)
                 {
                     UnityEngine.Object.Destroy(w.tr.gameObject);
+                    UnityEngine.Object.Destroy(w.mat);
                     _waves.RemoveAt(i);
                 }
             }
@@ -178,6 +179,7 @@ namespace TimeStop
                     try
                     {
                         UnityEngine.Object.Destroy(_waves[i].tr.gameObject);
+                        UnityEngine.Object.Destroy(_waves[i].mat);
                     }
                     catch { }
                 }
@@ -619,9 +621,9 @@ namespace TimeStop
         }
 
         /// <summary>
-        /// Once a second this catches ragdolls and bullets spawned during the stop. Roots that
-        /// already have bodies in _saved are skipped, and each new root is frozen in the same way
-        /// Freeze does it.
+        /// Once a second this catches ragdolls and bullets spawned during the stop. Roots already
+        /// frozen in this stop are skipped, and each new root is frozen in the same way Freeze
+        /// does it.
         /// </summary>
         private void FreezeNewComers()
         {
@@ -634,9 +636,8 @@ namespace TimeStop
             var ragdolls = UnityEngine.Object.FindObjectsOfType<StickHealth>();
             if (ragdolls != null)
             {
-                // The root set is rebuilt from _saved on each pass, so it never keeps roots from
-                // an earlier stop.
-                _knownRoots.Clear();
+                // Freeze clears the root set and adds every root it stops, those without bodies
+                // too, so it never keeps roots from an earlier stop and no root is saved twice.
                 for (int i = 0; i < _saved.Count; i++)
                 {
                     if (_saved[i] != null && _saved[i].root != null)
@@ -1380,6 +1381,7 @@ namespace TimeStop
             _newComerTimer = 0f;
             _projScanTimer = 0f;
             _projectiles.Clear();
+            _knownRoots.Clear();
             var ragdolls = UnityEngine.Object.FindObjectsOfType<StickHealth>();
             if (ragdolls == null)
             {
@@ -1394,6 +1396,7 @@ namespace TimeStop
                     continue;
                 }
                 Transform root = h.gameObject.transform;
+                _knownRoots.Add(root);
                 var rbs = root.GetComponentsInChildren<Rigidbody>(true);
                 if (rbs == null)
                 {

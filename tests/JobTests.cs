@@ -5,6 +5,7 @@ using System.Runtime.InteropServices;
 using System.Text;
 using System.Text.RegularExpressions;
 using Il2Cpp;
+using Il2CppActiveRagdoll;
 using Il2CppHurricaneVR.Framework.Core;
 using TimeStop.Example;
 using UnityEngine;
@@ -147,6 +148,9 @@ namespace TimeStop.Tests
         public void NewcomersDuringTheStopAreFrozenWithinASecondAndComeBack()
         {
             var host = new Host();
+            var bodiless = new GameObject("Bodiless");
+            bodiless.AddComponent<StickHealth>();
+            Animator bodilessAnimator = bodiless.AddComponent<Animator>();
             host.Press(host.Right);
             GameObject late = Host.Ragdoll("Late");
             var melee = late.AddComponent<EnemyMeleeManager>();
@@ -162,6 +166,7 @@ namespace TimeStop.Tests
             Assert.False(torso.isKinematic);
             Assert.Equal(new Vector3(0.5f, 0f, 0f), torso.velocity);
             Assert.Equal(1f, late.GetComponent<Animator>().speed);
+            Assert.Equal(1f, bodilessAnimator.speed);
             Assert.True(melee.enabled);
             Assert.True(shell.enabled);
         }
