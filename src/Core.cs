@@ -638,13 +638,6 @@ namespace TimeStop
             {
                 // Freeze clears the root set and adds every root it stops, those without bodies
                 // too, so it never keeps roots from an earlier stop and no root is saved twice.
-                for (int i = 0; i < _saved.Count; i++)
-                {
-                    if (_saved[i] != null && _saved[i].root != null)
-                    {
-                        _knownRoots.Add(_saved[i].root);
-                    }
-                }
                 for (int i = 0; i < ragdolls.Length; i++)
                 {
                     StickHealth h = ragdolls[i];
