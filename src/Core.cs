@@ -223,7 +223,7 @@ namespace TimeStop
 
         public override void OnUpdate()
         {
-            float _t = Time.realtimeSinceStartup;
+            float t0 = Time.realtimeSinceStartup;
             if (_inputs == null)
             {
                 try { _inputs = PlayerStaticReferences.hexaInputs; } catch { }
@@ -287,7 +287,7 @@ namespace TimeStop
                 _msFx += (Time.realtimeSinceStartup - t4) * 1000f;
             }
 
-            _updateMs += (Time.realtimeSinceStartup - _t) * 1000f;
+            _updateMs += (Time.realtimeSinceStartup - t0) * 1000f;
             _perfFrames++;
             // About every 300 frames this logs per-frame averages in milliseconds and resets all
             // counters. Fixed-step time is averaged over its own step count.
