@@ -377,21 +377,19 @@ namespace TimeStop
             {
                 return false;
             }
-            var hands = _hands;
-            if (hands == null)
+            if (_hands == null)
             {
                 // The grabber list is cached until the next scene load. Grabbers created later in
                 // the scene are not picked up.
-                hands = UnityEngine.Object.FindObjectsOfType<HVRHandGrabber>();
-                _hands = hands;
+                _hands = UnityEngine.Object.FindObjectsOfType<HVRHandGrabber>();
             }
-            if (hands == null)
+            if (_hands == null)
             {
                 return false;
             }
-            for (int i = 0; i < hands.Length; i++)
+            for (int i = 0; i < _hands.Length; i++)
             {
-                HVRHandGrabber g = hands[i];
+                HVRHandGrabber g = _hands[i];
                 if (g == null)
                 {
                     continue;
@@ -1124,12 +1122,11 @@ namespace TimeStop
                 {
                     _hands = UnityEngine.Object.FindObjectsOfType<HVRHandGrabber>();
                 }
-                HVRHandGrabber[] hands = _hands;
-                if (hands != null)
+                if (_hands != null)
                 {
-                    for (int i = 0; i < hands.Length; i++)
+                    for (int i = 0; i < _hands.Length; i++)
                     {
-                        HVRHandGrabber g = hands[i];
+                        HVRHandGrabber g = _hands[i];
                         if (g == null)
                         {
                             continue;
